@@ -31,7 +31,7 @@ namespace EnvoiMail
         {
             SmtpClient C = new SmtpClient();
             // Same fallback as in SendEmail. Here a value left at -1 falls through to the default
-            // case and connects with no security.
+            // case and is refused, as is any unknown code.
             if (Authentification == -1) Authentification = Security;
             if (Security == -1) Security = Authentification;
             switch (Authentification)
@@ -51,14 +51,22 @@ namespace EnvoiMail
                 case _StartTlsWhenAvailable:
                     C.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable);
                     break;
-                // Any code outside 0..4 connects without TLS rather than failing.
+                // Any code outside 0..4 is refused before connecting, so the password never goes
+                // out in clear text unless None was chosen.
                 default:
-                    C.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.None);
-                    break;
+                    throw new InvalidOperationException("Option d'Authentification inconnue : " + Authentification);
             }
             // Logs in with the sender address as user name, not with User, which is only the
-            // display name.
-            C.Authenticate(Mail, Pswrd);
+            // display name. On failure the connected client is released before the exception goes on.
+            try
+            {
+                C.Authenticate(Mail, Pswrd);
+            }
+            catch
+            {
+                C.Dispose();
+                throw;
+            }
             return C;
         }
         char[] delimiterChars = { ',', ';', '\t' };
@@ -79,7 +87,7 @@ namespace EnvoiMail
                     string[] ds = MailDest.Split(delimiterChars);
                     foreach (var s in ds)
                     {
-                        message.To.Add(new MailboxAddress("", s));
+                        if (s.Trim() != "") message.To.Add(new MailboxAddress("", s.Trim()));
                     }
                 }
 
@@ -88,7 +96,7 @@ namespace EnvoiMail
                     string[] ds = MailccDest.Split(delimiterChars);
                     foreach (var s in ds)
                     {
-                        message.Cc.Add(new MailboxAddress("", s));
+                        if (s.Trim() != "") message.Cc.Add(new MailboxAddress("", s.Trim()));
                     }
                 }
 
@@ -97,7 +105,7 @@ namespace EnvoiMail
                     string[] ds = MailcciDest.Split(delimiterChars);
                     foreach (var s in ds)
                     {
-                        message.Bcc.Add(new MailboxAddress("", s));
+                        if (s.Trim() != "") message.Bcc.Add(new MailboxAddress("", s.Trim()));
                     }
                 }
 
@@ -112,8 +120,8 @@ namespace EnvoiMail
                     foreach (var s in ds)
                     {
                         // Each entry is a file path read while the message is built, so a missing
-                        // file ends the send with NoRet.
-                        builder.Attachments.Add(s);
+                        // file ends the send with NoRet. Spaces around an entry and empty entries are skipped.
+                        if (s.Trim() != "") builder.Attachments.Add(s.Trim());
                     }
                 }
                 switch (MessageFormat)
@@ -156,8 +164,7 @@ namespace EnvoiMail
                             client.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable);
                             break;
                         default:
-                            client.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.None);
-                            break;
+                            throw new InvalidOperationException("Option d'Authentification inconnue : " + Authentification);
                     }
                     client.Authenticate(Mail, Pswrd);
 

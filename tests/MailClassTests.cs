@@ -67,12 +67,12 @@ namespace EnvoiMail.Tests
             string fichier = Path.Combine(Path.GetTempPath(), "piece-" + Guid.NewGuid() + ".txt");
             File.WriteAllText(fichier, "contenu");
             var m = Client(s);
-            m.MailDest = "a@example.org;b@example.org";
-            m.MailccDest = "c@example.org,e@example.org";
-            m.MailcciDest = "d@example.org";
+            m.MailDest = "a@example.org; b@example.org;";
+            m.MailccDest = "c@example.org, e@example.org";
+            m.MailcciDest = "d@example.org; ";
             m.Message = "<b>Bonjour</b>";
             m.MessageFormat = 1;
-            m.PiecesJointes = fichier;
+            m.PiecesJointes = fichier + " ; ";
 
             Assert.Equal("1", m.SendEmail());
             File.Delete(fichier);
@@ -107,6 +107,9 @@ namespace EnvoiMail.Tests
                 new[] { new MailboxAddress("", "a@example.org") }, "Session", new TextPart("plain") { Text = "x" }));
             c.Disconnect(true);
             Assert.Equal("Session", Assert.Single(s.Recus).Message.Subject);
+            var m = Client(s);
+            m.Security = -1;
+            Assert.Throws<InvalidOperationException>(() => m.OuvreSessionSmtp());
         }
 
         // raison: a part of MessageBox after "0", or the untouched MessageBox after the French text.
@@ -114,7 +117,7 @@ namespace EnvoiMail.Tests
         [InlineData(MailClass._None, "1", "Mail envoyé avec succès!")]
         [InlineData(MailClass._Auto, "1", "Mail envoyé avec succès!")]
         [InlineData(MailClass._StartTlsWhenAvailable, "1", "Mail envoyé avec succès!")]
-        [InlineData(7, "1", "Mail envoyé avec succès!")]
+        [InlineData(7, "0", "Option d'Authentification inconnue : 7")]
         [InlineData(MailClass._SslOnConnect, "0", "SslHandshakeException")]
         [InlineData(MailClass._StartTls, "0", "STARTTLS")]
         [InlineData(-1, "Option d'Authentification non specifiée !", "Mail envoyé avec succès!")]
