@@ -29,7 +29,7 @@ namespace EnvoiMail
         /// </summary>
         public SmtpClient OuvreSessionSmtp()
         {
-            SmtpClient C = new SmtpClient();
+            SmtpClient client = new SmtpClient();
             // Same fallback as in SendEmail. Here a value left at -1 falls through to the default
             // case and is refused, as is any unknown code.
             if (Authentification == -1) Authentification = Security;
@@ -37,19 +37,19 @@ namespace EnvoiMail
             switch (Authentification)
             {
                 case _None:
-                    C.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.None);
+                    client.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.None);
                     break;
                 case _Auto:
-                    C.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.Auto);
+                    client.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.Auto);
                     break;
                 case _SslOnConnect:
-                    C.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.SslOnConnect);
+                    client.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.SslOnConnect);
                     break;
                 case _StartTls:
-                    C.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.StartTls);
+                    client.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.StartTls);
                     break;
                 case _StartTlsWhenAvailable:
-                    C.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable);
+                    client.Connect(Smtp, Port, MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable);
                     break;
                 // Any code outside 0..4 is refused before connecting, so the password never goes
                 // out in clear text unless None was chosen.
@@ -60,14 +60,14 @@ namespace EnvoiMail
             // display name. On failure the connected client is released before the exception goes on.
             try
             {
-                C.Authenticate(Mail, Pswrd);
+                client.Authenticate(Mail, Pswrd);
             }
             catch
             {
-                C.Dispose();
+                client.Dispose();
                 throw;
             }
-            return C;
+            return client;
         }
         char[] delimiterChars = { ',', ';', '\t' };
         /// <summary>
