@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using MailKit.Net.Smtp;
 using MimeKit;
 
@@ -71,6 +72,14 @@ namespace EnvoiMail
         }
         char[] delimiterChars = { ',', ';', '\t' };
         /// <summary>
+        /// Splits an address or attachment list on delimiterChars, trims each entry and skips the
+        /// empty ones.
+        /// </summary>
+        private string[] Entrees(string liste)
+        {
+            return liste.Split(delimiterChars).Select(s => s.Trim()).Where(s => s != "").ToArray();
+        }
+        /// <summary>
         /// Returns YesRet on success and NoRet on any exception, with MessageBox then holding the
         /// full exception text.
         /// </summary>
@@ -84,28 +93,28 @@ namespace EnvoiMail
 
                 if (MailDest != "")
                 {
-                    string[] ds = MailDest.Split(delimiterChars);
+                    string[] ds = Entrees(MailDest);
                     foreach (var s in ds)
                     {
-                        if (s.Trim() != "") message.To.Add(new MailboxAddress("", s.Trim()));
+                        message.To.Add(new MailboxAddress("", s));
                     }
                 }
 
                 if (MailccDest != "")
                 {
-                    string[] ds = MailccDest.Split(delimiterChars);
+                    string[] ds = Entrees(MailccDest);
                     foreach (var s in ds)
                     {
-                        if (s.Trim() != "") message.Cc.Add(new MailboxAddress("", s.Trim()));
+                        message.Cc.Add(new MailboxAddress("", s));
                     }
                 }
 
                 if (MailcciDest != "")
                 {
-                    string[] ds = MailcciDest.Split(delimiterChars);
+                    string[] ds = Entrees(MailcciDest);
                     foreach (var s in ds)
                     {
-                        if (s.Trim() != "") message.Bcc.Add(new MailboxAddress("", s.Trim()));
+                        message.Bcc.Add(new MailboxAddress("", s));
                     }
                 }
 
@@ -116,12 +125,12 @@ namespace EnvoiMail
                 builder.TextBody = Message;
                 if (PiecesJointes != "")
                 {
-                    string[] ds = PiecesJointes.Split(delimiterChars);
+                    string[] ds = Entrees(PiecesJointes);
                     foreach (var s in ds)
                     {
                         // Each entry is a file path read while the message is built, so a missing
-                        // file ends the send with NoRet. Spaces around an entry and empty entries are skipped.
-                        if (s.Trim() != "") builder.Attachments.Add(s.Trim());
+                        // file ends the send with NoRet.
+                        builder.Attachments.Add(s);
                     }
                 }
                 switch (MessageFormat)
